@@ -467,4 +467,61 @@ namespace BraleDex
             _httpClient?.Dispose();
         }
     }
+
+    /// <summary>
+    /// The body of news.json, events.json and changelog.json: {"success": true, "data": [...]}.
+    /// </summary>
+    public class ContentResponse<T>
+    {
+        public bool Success { get; set; }
+        public List<T> Data { get; set; } = new List<T>();
+    }
+
+    public class NewsItem
+    {
+        public int Id { get; set; }
+        public string Title { get; set; } = "";
+        public string Content { get; set; } = "";
+        /// <summary>
+        /// The short text the Home page shows; the News page shows Content instead.
+        /// </summary>
+        public string Summary { get; set; } = "";
+        public DateTime Date { get; set; }
+        public string Category { get; set; } = "";
+        public string Author { get; set; } = "";
+        public bool IsImportant { get; set; }
+        public List<string> Tags { get; set; } = new List<string>();
+    }
+
+    public class EventItem
+    {
+        public int Id { get; set; }
+        public string Title { get; set; } = "";
+        public string Description { get; set; } = "";
+        public DateTime StartDate { get; set; }
+        public DateTime EndDate { get; set; }
+        /// <summary>
+        /// "upcoming", "ongoing" or "completed".
+        /// </summary>
+        public string Status { get; set; } = "";
+        public string Type { get; set; } = "";
+        public string Rewards { get; set; } = "";
+        public int Participants { get; set; }
+        /// <summary>
+        /// Zero or less means no limit, and the Events page then shows no participant count.
+        /// </summary>
+        public int MaxParticipants { get; set; }
+        public bool IsRegistrationRequired { get; set; }
+    }
+
+    public class ChangelogItem
+    {
+        public string Version { get; set; } = "";
+        public DateTime Date { get; set; }
+        public string Title { get; set; } = "";
+        public string Description { get; set; } = "";
+        public List<string> Changes { get; set; } = new List<string>();
+        public string Type { get; set; } = "";
+        public bool IsRequired { get; set; }
+    }
 }

@@ -611,9 +611,10 @@ namespace BraleDex
         {
             try
             {
-                // GetProcessesByName expects the name without ".exe" and matches every process of
-                // that name on the machine. The caller owns the returned Process objects.
-                return Process.GetProcessesByName(_config.Game.ProcessName).ToList();
+                // GetProcessesByName expects the name without ".exe", so the extension of the
+                // configured name ("l2.exe") is dropped. It matches every process of that name on
+                // the machine. The caller owns the returned Process objects.
+                return Process.GetProcessesByName(Path.GetFileNameWithoutExtension(_config.Game.ProcessName)).ToList();
             }
             catch (Exception ex)
             {

@@ -267,7 +267,9 @@ namespace BraleDex
                 // Show comes before Close, so there is never a moment without a window on screen.
                 fadeOut.Completed += (s, args) =>
                 {
-                    // Show main window and close splash
+                    // Show main window and close splash. WPF clears Application.MainWindow when
+                    // the splash closes, so the tray menu and CustomMessageBox need it set here.
+                    Application.Current.MainWindow = _mainWindow;
                     _mainWindow.Show();
                     Close();
                 };

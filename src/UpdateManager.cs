@@ -274,8 +274,8 @@ namespace BraleDex
           {
             OnValidationStatusChanged($"Validating {file.Path}...", processedFiles, totalFiles, file.Path);
 
-            var result = await ValidateFileAsync(file);
-            validationResults.Add(result);
+            var fileResult = await ValidateFileAsync(file);
+            validationResults.Add(fileResult);
 
             processedFiles++;
             var percentage = (double)processedFiles / totalFiles * 100;
@@ -1019,7 +1019,10 @@ namespace BraleDex
       return fullPath;
     }
 
-    private async Task<string> CalculateChecksumAsync(string filePath)
+    /// <summary>
+    /// SHA-256 as lowercase hex; LauncherUpdateManager checks the launcher zip with it too
+    /// </summary>
+    internal static async Task<string> CalculateChecksumAsync(string filePath)
     {
       using var sha256 = SHA256.Create();
       using var stream = File.OpenRead(filePath);
@@ -1115,7 +1118,104 @@ namespace BraleDex
     #endregion
   }
 
+  /// <summary>
+  /// The patch manifest the server publishes at Config.Server.ManifestUrl
+  /// </summary>
+  public class UpdateManifest
+  {
+    public List<UpdateFile> Files { get; set; } = new List<UpdateFile>();
+  }
+
+  /// <summary>
+  /// One manifest entry. Path is relative to the game folder; a path ending in ".gz" is stored
+  /// compressed on the server, and OriginalChecksum and OriginalSize then describe the
+  /// decompressed file.
+  /// </summary>
+  public class UpdateFile
+  {
+    public string Path { get; set; } = "";
+    public long Size { get; set; }
+    public string? Checksum { get; set; }
+    /// <summary>
+    /// Full download address; when empty the file is fetched from FilesBaseUrl plus Path.
+    /// </summary>
+    public string? Url { get; set; }
+    public string? OriginalChecksum { get; set; }
+    public long? OriginalSize { get; set; }
+  }
+
+  public class ValidationResult
+  {
+    public bool IsValid { get; set; }
+    public int TotalFiles { get; set; }
+    public int ValidFiles { get; set; }
+    public int MissingFiles { get; set; }
+    public int CorruptedFiles { get; set; }
+    public List<string> MissingFilePaths { get; set; } = new List<string>();
+    public List<string> CorruptedFilePaths { get; set; } = new List<string>();
+    public string? ErrorMessage { get; set; }
+  }
+
+  public class FileValidationResult
+  {
+    public string FilePath { get; set; } = "";
+    public FileValidationStatus Status { get; set; }
+    public long FileSize { get; set; }
+    public string? Checksum { get; set; }
+    public string? ErrorMessage { get; set; }
+  }
+
+  public class RepairResult
+  {
+    public bool Success { get; set; }
+    public int RepairedFiles { get; set; }
+    public int FailedFiles { get; set; }
+    public List<string> FailedFilePaths { get; set; } = new List<string>();
+    public string? ErrorMessage { get; set; }
+  }
+
   #region Event Args Classes
+  public class UpdateProgressEventArgs : EventArgs
+  {
+    public double Percentage { get; }
+
+    public UpdateProgressEventArgs(double percentage)
+    {
+      Percentage = percentage;
+    }
+  }
+
+  /// <summary>
+  /// Every value but Status is optional; MainWindow shows byte progress when both sizes are set
+  /// and file progress when only the file counts are.
+  /// </summary>
+  public class UpdateStatusEventArgs : EventArgs
+  {
+    public string Status { get; }
+    public long? TotalSize { get; }
+    public long? DownloadedSize { get; }
+    /// <summary>
+    /// In MB/s.
+    /// </summary>
+    public double? DownloadSpeed { get; }
+    public int? FilesCompleted { get; }
+    public int? TotalFiles { get; }
+    public string? CurrentFile { get; }
+    public TimeSpan? EstimatedTimeRemaining { get; }
+
+    public UpdateStatusEventArgs(string status, long? totalSize, long? downloadedSize, double? downloadSpeed, int? filesCompleted, int? totalFiles, string? currentFile, TimeSpan? estimatedTimeRemaining)
+    {
+      Status = status;
+      TotalSize = totalSize;
+      DownloadedSize = downloadedSize;
+      DownloadSpeed = downloadSpeed;
+      FilesCompleted = filesCompleted;
+      TotalFiles = totalFiles;
+      CurrentFile = currentFile;
+      EstimatedTimeRemaining = estimatedTimeRemaining;
+    }
+  }
+
   public class ValidationProgressEventArgs : EventArgs
   {
     public double Percentage { get; }
@@ -1144,4 +1244,49 @@ namespace BraleDex
     }
   }
   #endregion
+
+  /// <summary>
+  /// Read-only wrapper that passes each read's byte count to a callback, so a download can report
+  /// progress while another stream (such as GZipStream) consumes it.
+  /// </summary>
+  public class ProgressTrackingStream : Stream
+  {
+    private readonly Stream _innerStream;
+    private readonly Action<int> _bytesReadCallback;
+
+    public ProgressTrackingStream(Stream innerStream, Action<int> bytesReadCallback)
+    {
+      _innerStream = innerStream;
+      _bytesReadCallback = bytesReadCallback;
+    }
+
+    public override bool CanRead => true;
+    public override bool CanSeek => false;
+    public override bool CanWrite => false;
+    public override long Length => throw new NotSupportedException();
+    public override long Position
+    {
+      get => throw new NotSupportedException();
+      set => throw new NotSupportedException();
+    }
+
+    public override int Read(byte[] buffer, int offset, int count)
+    {
+      var bytesRead = _innerStream.Read(buffer, offset, count);
+      _bytesReadCallback(bytesRead);
+      return bytesRead;
+    }
+
+    public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+    {
+      var bytesRead = await _innerStream.ReadAsync(buffer, cancellationToken);
+      _bytesReadCallback(bytesRead);
+      return bytesRead;
+    }
+
+    public override void Flush() { }
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
+    public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+  }
 }
