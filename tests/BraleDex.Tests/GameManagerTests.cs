@@ -24,7 +24,11 @@ public class GameManagerTests : IDisposable
         _config.Game.InstallPath = _gameDir;
 
         // Each test starts without the checksums an earlier one cached
-        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SerenityLauncher", "checksum_cache.json"));
+        var checksumCache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SerenityLauncher", "checksum_cache.json");
+        if (File.Exists(checksumCache))
+        {
+            File.Delete(checksumCache);
+        }
     }
 
     private GameManager NewGameManager() => new GameManager(_config, Logger.FromConfig(_config.Logging));
