@@ -302,13 +302,15 @@ namespace BraleDex
         {
             try
             {
-                // This searches the folder holding the running executable, not the temp folder.
+                // This searches the folder holding the running executable, and only when that
+                // folder lies inside the temp folder.
                 string? assemblyLocation = Process.GetCurrentProcess().MainModule?.FileName;
                 if (string.IsNullOrEmpty(assemblyLocation))
                     return;
 
                 string? tempBaseDir = Path.GetDirectoryName(assemblyLocation);
-                if (string.IsNullOrEmpty(tempBaseDir) || !Directory.Exists(tempBaseDir))
+                if (string.IsNullOrEmpty(tempBaseDir) || !Directory.Exists(tempBaseDir) ||
+                    !tempBaseDir.StartsWith(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase))
                     return;
 
                 var extractionFolders = Directory.GetDirectories(tempBaseDir)
@@ -402,10 +404,10 @@ namespace BraleDex
                                     bool seemsInUse = false;
                                     try
                                     {
-                                        var files = dirInfo.GetFiles("*", SearchOption.TopDirectoryOnly);
-                                        // Only the first three top-level files are probed. A
-                                        // folder holding only subfolders counts as not in use.
-                                        foreach (var file in files.Take(3))
+                                        // Every file is probed, in subfolders too. An empty
+                                        // folder counts as not in use.
+                                        var files = dirInfo.GetFiles("*", SearchOption.AllDirectories);
+                                        foreach (var file in files)
                                         {
                                             try
                                             {
@@ -466,8 +468,8 @@ namespace BraleDex
                             bool seemsInUse = false;
                             try
                             {
-                                var files = dirInfo.GetFiles("*", SearchOption.TopDirectoryOnly);
-                                foreach (var file in files.Take(3))
+                                var files = dirInfo.GetFiles("*", SearchOption.AllDirectories);
+                                foreach (var file in files)
                                 {
                                     try
                                     {
@@ -534,8 +536,8 @@ namespace BraleDex
                             bool seemsInUse = false;
                             try
                             {
-                                var files = dirInfo.GetFiles("*", SearchOption.TopDirectoryOnly);
-                                foreach (var file in files.Take(3))
+                                var files = dirInfo.GetFiles("*", SearchOption.AllDirectories);
+                                foreach (var file in files)
                                 {
                                     try
                                     {
@@ -565,9 +567,8 @@ namespace BraleDex
                     }
                 }
                 
-                // Same name rule as CleanupRandomSubfolders, with '_' and '-' allowed. This pass
-                // waits 5 minutes and probes three files, where the timer waits 2 minutes and
-                // probes one.
+                // Same name rule and probe of every file as CleanupRandomSubfolders, with '_' and
+                // '-' allowed. This pass waits 5 minutes, where the timer waits 2 minutes.
                 if (Directory.Exists(fixedExtractFolder))
                 {
                     try
@@ -591,8 +592,8 @@ namespace BraleDex
                                         bool seemsInUse = false;
                                         try
                                         {
-                                            var files = dirInfo.GetFiles("*", SearchOption.TopDirectoryOnly);
-                                            foreach (var file in files.Take(3))
+                                            var files = dirInfo.GetFiles("*", SearchOption.AllDirectories);
+                                            foreach (var file in files)
                                             {
                                                 try
                                                 {
@@ -665,21 +666,21 @@ namespace BraleDex
                                 bool seemsInUse = false;
                                 try
                                 {
-                                    var files = dirInfo.GetFiles("*", SearchOption.TopDirectoryOnly);
-                                    // Only the first top-level file is probed. An empty folder
+                                    // Every file is probed, in subfolders too. An empty folder
                                     // counts as not in use.
-                                    if (files.Length > 0)
+                                    var files = dirInfo.GetFiles("*", SearchOption.AllDirectories);
+                                    foreach (var file in files)
                                     {
-                                        var firstFile = files[0];
                                         try
                                         {
-                                            using (var fs = File.Open(firstFile.FullName, FileMode.Open, FileAccess.Read, FileShare.None))
+                                            using (var fs = File.Open(file.FullName, FileMode.Open, FileAccess.Read, FileShare.None))
                                             {
                                             }
                                         }
                                         catch (IOException)
                                         {
                                             seemsInUse = true;
+                                            break;
                                         }
                                     }
                                 }

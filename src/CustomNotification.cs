@@ -7,8 +7,8 @@ namespace BraleDex
     public partial class CustomNotification : Window
     {
         /// <summary>
-        /// Stays null when autoCloseSeconds is zero or negative, so the hover handlers must
-        /// null-check it before pausing or resuming.
+        /// Stays null when autoCloseSeconds is zero or negative, and is cleared once the close
+        /// starts, so the hover handlers must null-check it before pausing or resuming.
         /// </summary>
         private System.Windows.Threading.DispatcherTimer? _autoCloseTimer;
         private const int DEFAULT_AUTO_CLOSE_SECONDS = 5;
@@ -115,6 +115,10 @@ namespace BraleDex
 
         private void CloseWithAnimation()
         {
+            // Both callers have stopped the timer; dropping it keeps a mouse leave during the
+            // close from starting it again.
+            _autoCloseTimer = null;
+
             // Slide out animation
             var slideOutAnimation = new System.Windows.Media.Animation.DoubleAnimation
             {

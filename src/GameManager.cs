@@ -16,8 +16,8 @@ namespace BraleDex
         private readonly UpdateManager _updateManager;
         private Process? _gameProcess;
         /// <summary>
-        /// Counts auto-restarts since the last successful launch; LaunchGameAsync resets it to 0 on
-        /// every start.
+        /// Counts auto-restarts since the last launch that was not one; LaunchGameAsync resets it to
+        /// 0 on every such start.
         /// </summary>
         private int _restartAttempts = 0;
         private bool _isRunning = false;
@@ -287,7 +287,7 @@ namespace BraleDex
             }
         }
 
-        public async Task<bool> LaunchGameAsync()
+        public async Task<bool> LaunchGameAsync(bool isAutoRestart = false)
         {
             try
             {
@@ -338,6 +338,8 @@ namespace BraleDex
                     startInfo.Arguments = string.Join(" ", _config.Game.Arguments);
                 }
 
+                // The previous game's Process is released before it is replaced.
+                _gameProcess?.Dispose();
                 // EnableRaisingEvents must be true or Exited never fires, and auto-restart depends
                 // on that event.
                 _gameProcess = new Process
@@ -354,7 +356,10 @@ namespace BraleDex
                     // This must be set before the monitor starts, because its loop exits at once
                     // while _isRunning is false.
                     _isRunning = true;
-                    _restartAttempts = 0;
+                    if (!isAutoRestart)
+                    {
+                        _restartAttempts = 0;
+                    }
                     
                     _logger.GameLaunch("Game launched successfully");
                     OnGameStatusChanged("Game is running");
@@ -418,10 +423,10 @@ namespace BraleDex
                     _logger.GameLaunch("Stopping game...");
                     OnGameStatusChanged("Stopping game...");
 
-                    // Killing the process raises Exited, so OnGameProcessExited runs afterwards
-                    // and applies the same auto-restart rule as a natural exit. The result of
-                    // WaitForExit is ignored, and _isRunning is cleared even if the 5 s wait runs
-                    // out.
+                    // OnGameProcessExited is detached first, so the kill is not auto-restarted.
+                    // The result of WaitForExit is ignored, and _isRunning is cleared even if the
+                    // 5 s wait runs out.
+                    _gameProcess.Exited -= OnGameProcessExited;
                     _gameProcess.Kill();
                     _gameProcess.WaitForExit(5000);
 
@@ -464,7 +469,7 @@ namespace BraleDex
                     await Task.Delay(_config.Game.AutoRestart.Delay);
                     // A relaunch goes straight to LaunchGameAsync, which skips file validation and
                     // repair.
-                    await LaunchGameAsync();
+                    await LaunchGameAsync(isAutoRestart: true);
                 }
                 else if (_restartAttempts >= _config.Game.AutoRestart.MaxAttempts)
                 {
@@ -645,6 +650,10 @@ namespace BraleDex
                     catch (Exception ex)
                     {
                         _logger.Error($"Error killing process {process.Id}", ex);
+                    }
+                    finally
+                    {
+                        process.Dispose();
                     }
                 }
             }

@@ -181,7 +181,16 @@ namespace BraleDex
             {
                 // Prefer embedding the application's ICO from WPF resources
                 var resourceUri = new Uri("pack://application:,,,/Assets/icon.ico", UriKind.Absolute);
-                var streamInfo = Application.GetResourceStream(resourceUri);
+                // GetResourceStream throws IOException rather than returning null for a missing
+                // resource, and the file on disk is still to be tried then.
+                System.Windows.Resources.StreamResourceInfo? streamInfo = null;
+                try
+                {
+                    streamInfo = Application.GetResourceStream(resourceUri);
+                }
+                catch (IOException)
+                {
+                }
                 if (streamInfo != null)
                 {
                     var icon = new System.Drawing.Icon(streamInfo.Stream);

@@ -213,8 +213,13 @@ namespace BraleDex
                 if (_launcherUpdateManager == null || _pendingUpdate == null)
                     return;
                 
-                // Switch to determinate mode for update progress
-                SwitchToDeterminateMode();
+                // Switch to determinate mode for update progress, with the bar back at zero.
+                // Queued behind the 95% step of the check, which would otherwise redraw it.
+                Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
+                {
+                    _isDeterminateMode = false;
+                    SwitchToDeterminateMode();
+                }));
                 
                 // Setup update event handlers
                 _launcherUpdateManager.UpdateProgress += OnUpdateProgress;

@@ -22,6 +22,10 @@ namespace BraleDex
 
     // Local checksum cache (stored in AppData)
     private Dictionary<string, string>? _localChecksumCache;
+    /// <summary>
+    /// Concurrent downloads update and save the checksum cache, so both take this lock
+    /// </summary>
+    private readonly object _checksumCacheLock = new object();
     private string LocalChecksumCachePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "SerenityLauncher", "checksum_cache.json");
@@ -677,7 +681,7 @@ namespace BraleDex
           var task = DownloadFileAsync(file, 
             progress =>
             {
-              downloadedSize += progress;
+              Interlocked.Add(ref downloadedSize, progress);
               var elapsed = DateTime.Now - startTime;
               var speed = elapsed.TotalSeconds > 0 ? (downloadedSize / 1024.0 / 1024.0) / elapsed.TotalSeconds : 0;
               var remainingBytes = totalProgressSize - downloadedSize;
@@ -776,8 +780,11 @@ namespace BraleDex
           Directory.CreateDirectory(directory);
         }
 
-        var json = JsonConvert.SerializeObject(_localChecksumCache, Formatting.Indented);
-        File.WriteAllText(LocalChecksumCachePath, json);
+        lock (_checksumCacheLock)
+        {
+          var json = JsonConvert.SerializeObject(_localChecksumCache, Formatting.Indented);
+          File.WriteAllText(LocalChecksumCachePath, json);
+        }
         _logger.Info($"Saved checksum cache with {_localChecksumCache.Count} entries");
       }
       catch (Exception ex)
@@ -791,10 +798,13 @@ namespace BraleDex
     /// </summary>
     private void UpdateChecksumCache(string filePath, string checksum)
     {
-      if (_localChecksumCache == null)
-        LoadChecksumCache();
+      lock (_checksumCacheLock)
+      {
+        if (_localChecksumCache == null)
+          LoadChecksumCache();
 
-      _localChecksumCache![filePath] = checksum;
+        _localChecksumCache![filePath] = checksum;
+      }
     }
 
     private async Task<List<UpdateFile>> GetFilesToUpdateAsync(UpdateManifest manifest)

@@ -1381,11 +1381,16 @@ namespace BraleDex
                     {
                         if (e.Content is Page page)
                         {
-                            var scrollViewer = FindScrollViewer(page);
-                            if (scrollViewer != null)
+                            // The page's visual tree is built only after Navigated, so the search
+                            // waits for the page to load.
+                            page.Loaded += (ls, le) =>
                             {
-                                scrollViewer.ScrollChanged += OnFooterFadeScrollChanged;
-                            }
+                                var scrollViewer = FindScrollViewer(page);
+                                if (scrollViewer != null)
+                                {
+                                    scrollViewer.ScrollChanged += OnFooterFadeScrollChanged;
+                                }
+                            };
                         }
                     }
                     catch (Exception ex)
