@@ -113,7 +113,7 @@ namespace BraleDex
                 }
                 
                 _gameManager = new GameManager(_config, _logger);
-                _gameManager.GameStatusChanged += OnUpdateStatusChanged;
+                _gameManager.GameStatusChanged += OnGameStatusChanged;
                 _gameManager.ValidationStatusChanged += OnValidationStatusChanged;
                 _gameManager.GameError += OnGameError;
                 _gameManager.UpdateProgressChanged += OnUpdateProgressChanged;
@@ -411,12 +411,7 @@ namespace BraleDex
             });
         }
 
-        /// <summary>
-        /// Shares its name with the UpdateStatusEventArgs overload further down. The compiler picks
-        /// the overload from each event's delegate type, so GameStatusChanged lands here and
-        /// UpdateStatusChanged lands in the other one.
-        /// </summary>
-        private void OnUpdateStatusChanged(object sender, GameStatusEventArgs e)
+        private void OnGameStatusChanged(object sender, GameStatusEventArgs e)
         {
             Dispatcher.Invoke(() =>
             {
@@ -1269,7 +1264,7 @@ namespace BraleDex
                 // Recreate game manager with new path to refresh any internal state
                 try { _gameManager?.Dispose(); } catch { }
                 _gameManager = new GameManager(_config, _logger);
-                _gameManager.GameStatusChanged += OnUpdateStatusChanged;
+                _gameManager.GameStatusChanged += OnGameStatusChanged;
                 _gameManager.ValidationStatusChanged += OnValidationStatusChanged;
                 _gameManager.GameError += OnGameError;
                 _gameManager.UpdateProgressChanged += OnUpdateProgressChanged;
