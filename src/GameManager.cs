@@ -310,10 +310,9 @@ namespace BraleDex
                 }
 
                 // Prepare game directory
-                var gameDir = gameRootDir;
-                if (!Directory.Exists(gameDir))
+                if (!Directory.Exists(gameRootDir))
                 {
-                    Directory.CreateDirectory(gameDir);
+                    Directory.CreateDirectory(gameRootDir);
                 }
 
                 _logger.GameLaunch($"Launching game from: {gamePath}");
@@ -323,7 +322,7 @@ namespace BraleDex
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = gamePath,
-                    WorkingDirectory = gameDir,
+                    WorkingDirectory = gameRootDir,
                     UseShellExecute = true,
                     Verb = "runas", // Run as administrator
                     CreateNoWindow = false

@@ -46,10 +46,10 @@ namespace BraleDex
         {
             try
             {
-                // Phase 1: Quick initialization
+                // Quick initialization
                 await InitializeMinimalAsync();
                 
-                // Phase 2: Check for launcher updates
+                // Check for launcher updates
                 var hasUpdate = await CheckLauncherUpdatesAsync();
                 
                 // This is true only when CheckLauncherUpdatesAsync stored _pendingUpdate with a
@@ -58,13 +58,13 @@ namespace BraleDex
                 // RestartLauncher, or shuts down from OnUpdateError.
                 if (hasUpdate)
                 {
-                    // Phase 3: Perform auto-update - THIS IS BLOCKING
+                    // Perform auto-update - THIS IS BLOCKING
                     await PerformAutoUpdateAsync();
                     // Method ends here, no fallback
                 }
                 else
                 {
-                    // Phase 4: Full initialization and start main window
+                    // Full initialization and start main window
                     await InitializeFullAsync();
                     await CompleteLoadingAsync();
                 }

@@ -567,8 +567,7 @@ namespace BraleDex
           _logger.Info("Re-validating files after repair...");
           OnValidationStatusChanged("Re-validating files...");
           
-          var finalValidation = await ValidateGameFilesAsync();
-          return finalValidation;
+          return await ValidateGameFilesAsync();
         }
 
         return new ValidationResult
@@ -820,7 +819,6 @@ namespace BraleDex
         foreach (var file in manifest.Files)
         {
           var localPath = Path.Combine(GameDirectory, file.Path);
-          var filePath = file.Path;
           
           // Handle .gz files - check the decompressed version
           if (file.Path.EndsWith(".gz"))
@@ -845,7 +843,7 @@ namespace BraleDex
 
           // TRUST LOCAL CHECKSUM CACHE: If we have a cached checksum matching server checksum,
           // the file is treated as valid without a size check
-          if (_localChecksumCache!.TryGetValue(filePath, out var cachedChecksum))
+          if (_localChecksumCache!.TryGetValue(file.Path, out var cachedChecksum))
           {
             if (cachedChecksum == expectedChecksum)
             {
@@ -880,7 +878,7 @@ namespace BraleDex
           // Store this in cache for future runs to avoid size checks
           if (!string.IsNullOrEmpty(expectedChecksum))
           {
-            _localChecksumCache![filePath] = expectedChecksum;
+            _localChecksumCache![file.Path] = expectedChecksum;
           }
         }
       });
